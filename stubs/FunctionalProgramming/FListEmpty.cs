@@ -1,0 +1,6 @@
+// Stand-in for the FunctionalProgramming library: FList.Empty, which converts to any FList<T>.
+namespace FunctionalProgramming;
+
+public readonly struct FListEmpty
+{
+}
