@@ -23,7 +23,7 @@ public abstract class ManyReadOneWriteAgent<TMessage> : IReplyAgent<TMessage>
     protected ManyReadOneWriteAgent(IAgent<Exception> errorHandler, IAgent<LogMessage>? logAgent = null)
     {
         _logAgent       = logAgent;
-        _specification  = new MailboxWorkloadSpecification(maxReadQueueCount: MaxReadQueueCount);
+        _specification  = new MailboxWorkloadSpecification(inputQueueCountLimit: MaxReadQueueCount);
         Name            = NameFromType(this);
         _registrator    = new(Name);
         // The coordinator runs one message at a time, so the state and both queues are only
@@ -35,11 +35,10 @@ public abstract class ManyReadOneWriteAgent<TMessage> : IReplyAgent<TMessage>
         // One worker per processor; work is handed out round-robin by index, so several in-flight
         // reads land on different workers.
         _workers = Enumerable.Range(0, Environment.ProcessorCount)
-                             .Select(i => Start<InternalMessage<TMessage>>($"{Name}/worker{i + 1}",
+                             .Select(i => StartAsParallel<InternalMessage<TMessage>>($"{Name}/worker{i + 1}",
                                                                            HandlePart,
                                                                            errorHandler.Send,
-                                                                           logAgent is null ? null : logAgent.Send,
-                                                                           parallel: true))
+                                                                           logAgent is null ? null : logAgent.Send))
                              .ToList();
 
         _registrator.RegisterUnhandledMessageHandler(UnhandledMessage);

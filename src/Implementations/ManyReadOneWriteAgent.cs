@@ -43,8 +43,7 @@ namespace AgentModel.Implementations
                     .Select(i => Agent.Start<InternalMessage>(Name + "/worker" + (i+1),
                         HandlePart,
                         errorHandler.Send,
-                        logAgent is not null ? logAgent.Send : null,
-                        isSynchronized: true)).ToList();
+                        logAgent is not null ? logAgent.Send : null)).ToList();
 
 
             _registrator.RegisterUnhandledMessageHandler(UnhandledMessage);

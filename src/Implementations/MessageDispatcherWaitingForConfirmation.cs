@@ -19,8 +19,7 @@ internal class MessageDispatcherWaitingForConfirmation : IMessageDispatcherWaiti
         var parallelAgent = StartAsParallel<MessageWithCompletion>(NameFromType<MessageDispatcherWaitingForConfirmation>(),
                                                                    Run,
                                                                    errorHandler.Send,
-                                                                   null,
-                                                                   parallel: true);
+                                                                   null);
 
         _aggregator = new Aggregator(parallelAgent);
 

@@ -27,8 +27,7 @@ internal class ParallelMessageDispatcherByType : IParallelMessageDispatcherByTyp
         var parallelAgent = StartAsParallel<MessageWithCompletion>(NameFromType<ParallelMessageDispatcherByType>(),
                                                                    Run,
                                                                    errorHandler.Send,
-                                                                   logAgent.Send,
-                                                                   parallel: true);
+                                                                   logAgent.Send);
 
         _aggregator = new Aggregator(parallelAgent);
 
