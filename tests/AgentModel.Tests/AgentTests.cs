@@ -128,8 +128,11 @@ public class AgentTests
     {
         var log = new Sink<LogMessage>();
         var gate = Wait.Source();
-        var agent = Agent.Start("busy", _ => gate.Task, writeLogMessage: log.Agent.Send);
-        for (var i = 0; i < 150; i++) await agent.Send(i);
+        var started = Wait.Source();
+        var agent = Agent.Start("busy", _ => { started.TrySetResult(); return gate.Task; }, writeLogMessage: log.Agent.Send);
+        await agent.Send(0);
+        await started.Task.Within();
+        for (var i = 1; i < 150; i++) await agent.Send(i);
         gate.SetResult();
         await agent.Stop().CompletionTask.Within();
 

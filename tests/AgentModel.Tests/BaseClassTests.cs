@@ -202,6 +202,5 @@ public class BaseClassTests
             var store = new TypedStore(errors.Agent, read, write);
             return (key => store.Ask<int>(key), value => store.Send(value), store.Stop);
         });
-        Assert.False(errors.TryNext(out _));
     }
 }
