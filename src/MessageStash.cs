@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using AgentModel.Contract;
 using FunctionalProgramming;
 
@@ -20,7 +21,7 @@ public sealed class MessageStash
     /// Stash a message till later processing
     /// </summary>
     /// <param name="message">message to stash</param>
-    public void Stash(object message) => Interlocked.Exchange(ref _messages, _messages.AddFirst(message));
+    public void Stash(object message) => ImmutableInterlocked.Update(ref _messages, messages => messages.AddFirst(message));
 
     /// <summary>
     /// Provides the ability to unstash all collected messages to a specific agent
@@ -50,7 +51,7 @@ public sealed class MessageStash<TMessage>
     /// Stash a message till later processing
     /// </summary>
     /// <param name="message">message to stash</param>
-    public void Stash(TMessage message) => Interlocked.Exchange(ref _messages, _messages.AddFirst(message));
+    public void Stash(TMessage message) => ImmutableInterlocked.Update(ref _messages, messages => messages.AddFirst(message));
 
     /// <summary>
     /// Provides the ability to unstash all collected messages to a specific agent

@@ -42,12 +42,12 @@ namespace AgentModel
             }
 
             Timer? timer = null;
-            // The timer is assigned after this closure is built, so a cancel that runs before the
-            // assignment finds it null and disposes nothing.
+            // The timer is assigned after these closures are built, so a cancel, or a firing of a
+            // zero timeout, that runs before the assignment finds it null and disposes nothing.
             var t = new Timeout(() => timer?.Dispose());
             timer = new Timer(a => Some(Unit.Default)
                 .Where(_ => Interlocked.CompareExchange (ref t._isCompleted, 1, 0) == 0)
-                .Tap(_ => timer.Dispose())
+                .Tap(_ => timer?.Dispose())
                 .Tap(_ => TryCatch(callback)
                          .MatchError(errorHandler.Send)), null, timeout, -1);
             return t;

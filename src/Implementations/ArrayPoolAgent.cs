@@ -51,9 +51,9 @@ namespace AgentModel.Implementations
             }
 
             // Rounds up to the size class, e.g. a length of 1500 with class step 1024 rents a 2048
-            // array; Count still reports 1500.
+            // array; Count still reports 1500. A length of 0 takes the smallest class.
             var bufferLength = length % _initialBufferLength == 0 
-            ? length
+            ? length == 0 ? _initialBufferLength : length
             : (int)Math.Ceiling((double)length / _initialBufferLength) * _initialBufferLength;
 
             var channel = _buffers[bufferLength];

@@ -55,18 +55,35 @@ public abstract class ManyReadOneWriteAgent<TMessage> : IReplyAgent<TMessage>
             case false:
                 var completionSource = arg.CompletionSource;
 
-                var response = await _registrator.HandleAsk(arg.Message);
-                // Completed before the marker is sent, so the caller of Ask gets its result
-                // without waiting for the coordinator.
-                completionSource!.SetResult(response);
-
-                await _self.Send(InternalMessage<TMessage>.AsCompleted());
+                try
+                {
+                    var response = await _registrator.HandleAsk(arg.Message);
+                    // Completed before the marker is sent, so the caller of Ask gets its result
+                    // without waiting for the coordinator.
+                    completionSource!.SetResult(response);
+                }
+                catch (Exception exception)
+                {
+                    // The asker gets the error; rethrown, it also reaches the error handler.
+                    completionSource!.SetException(exception);
+                    throw;
+                }
+                finally
+                {
+                    await _self.Send(InternalMessage<TMessage>.AsCompleted());
+                }
 
                 break;
 
             case true:
-                await _registrator.Handle(arg.Message);
-                await _self.Send(InternalMessage<TMessage>.AsCompleted());
+                try
+                {
+                    await _registrator.Handle(arg.Message);
+                }
+                finally
+                {
+                    await _self.Send(InternalMessage<TMessage>.AsCompleted());
+                }
 
                 break;
         }
@@ -174,11 +191,11 @@ public abstract class ManyReadOneWriteAgent<TMessage> : IReplyAgent<TMessage>
                             case (0, > 0):
 
                                 // All queued reads start at once, each on the next worker in turn.
-                                await Task.WhenAll(_readQueue.Select((msg, i) => _workers[Next(_state.Index + i)]
+                                await Task.WhenAll(_readQueue.Select((msg, i) => _workers[(_state.Index + i) % _workers.Count]
                                                                          .Send(msg)));
 
-                                // Example: 4 workers, index 1, 3 queued reads go to workers 2, 3
-                                // and 0, and the next index is (1 + 3) % 4 = 0.
+                                // Example: 4 workers, index 1, 3 queued reads go to workers 1, 2
+                                // and 3, and the next index is (1 + 3) % 4 = 0.
                                 _state = State.SendRead((_state.Index + _readQueue.Count) % _workers.Count,
                                                         _readQueue.Count);
                                 // Cleared only after the count has been read for the new state.

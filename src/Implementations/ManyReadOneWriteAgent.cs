@@ -55,17 +55,34 @@ namespace AgentModel.Implementations
             {
                 var tcs = arg.CompletionSource;
 
-                var result = await _registrator.HandleAsk(arg.Message);
-                tcs.SetResult(result);
-
-                // Every worker reports completion back to the coordinator so it can release the
-                // next queued work.
-                await _self.Send(InternalMessage.AsCompleted());
+                try
+                {
+                    var result = await _registrator.HandleAsk(arg.Message);
+                    tcs.SetResult(result);
+                }
+                catch (Exception ex)
+                {
+                    // The asker gets the error; rethrown, it also reaches the error handler.
+                    tcs.SetException(ex);
+                    throw;
+                }
+                finally
+                {
+                    // Every worker reports completion back to the coordinator, also when the
+                    // handler fails, so it can release the next queued work.
+                    await _self.Send(InternalMessage.AsCompleted());
+                }
                 return;
             }
 
-            await _registrator.Handle(arg.Message);
-            await _self.Send(InternalMessage.AsCompleted());
+            try
+            {
+                await _registrator.Handle(arg.Message);
+            }
+            finally
+            {
+                await _self.Send(InternalMessage.AsCompleted());
+            }
         }
 
         private async Task Handle(InternalMessage arg)
@@ -100,9 +117,9 @@ namespace AgentModel.Implementations
                             break;
                         case Operation.SendRead when _readQueue.Count > 0:
                         case Operation.SendWrite when _readQueue.Count > 0:
-                            // All queued reads are sent together, one per following worker, and
-                            // become the new in-flight read count.
-                            await Task.WhenAll(_readQueue.Select((msg, i) => _workers[Next(_state.Index + i)].Send(msg)));
+                            // All queued reads are sent together, one per worker from the saved
+                            // index on, and become the new in-flight read count.
+                            await Task.WhenAll(_readQueue.Select((msg, i) => _workers[(_state.Index + i) % _workers.Count].Send(msg)));
                             _state = State.SendRead((_state.Index + _readQueue.Count) % _workers.Count, _readQueue.Count);
                             _readQueue.Clear();
                             break;

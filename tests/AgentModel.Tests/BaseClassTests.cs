@@ -155,7 +155,8 @@ public class BaseClassTests
 
     /// <summary>
     /// Reads "a" and "b" run together; the write sent while they run waits for both, and the read
-    /// "c" asked after the write waits for it.
+    /// "c" asked after the write waits for it. A failing read fails its ask, and neither a failing
+    /// read nor a failing write holds up the read "d".
     /// </summary>
     private static async Task ReadsRunTogetherAndAWriteRunsAlone(
         Func<Func<string, Task<int>>, Action<int>, (Func<string, Task<int>> Ask, Func<int, Task> Send, Func<StopWaiting> Stop)> start)
@@ -166,7 +167,8 @@ public class BaseClassTests
         var gate = Wait.Source();
         var store = start(async key =>
         {
-            if (key != "c")
+            if (key == "fail") throw new InvalidOperationException("read");
+            if (key != "c" && key != "d")
             {
                 await (key == "a" ? Wait.Meet(a, b) : Wait.Meet(b, a));
                 await gate.Task;
@@ -174,7 +176,7 @@ public class BaseClassTests
 
             events.Enqueue(key);
             return key.Length;
-        }, value => events.Enqueue("write " + value));
+        }, value => events.Enqueue(value < 0 ? throw new InvalidOperationException("write") : "write " + value));
 
         var readA = store.Ask("a");
         var readB = store.Ask("b");
@@ -184,8 +186,11 @@ public class BaseClassTests
         gate.SetResult();
 
         Assert.Equal(new[] { 1, 1, 1 }, await Task.WhenAll(readA, readB, readC).Within());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.Ask("fail").Within());
+        await store.Send(-1);
+        Assert.Equal(1, await store.Ask("d").Within());
         await store.Stop().CompletionTask.Within();
-        Assert.Equal(new[] { "write 1", "c" }, events.Skip(2));
+        Assert.Equal(new[] { "write 1", "c", "d" }, events.Skip(2));
     }
 
     [Fact]

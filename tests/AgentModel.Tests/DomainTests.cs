@@ -143,6 +143,22 @@ public class DomainTests
 
         await stash.UnstashAllTo(agent);
         await typedStash.UnstashAllTo(typed);
+
+        var counted = 0;
+        var counter = Agent.Start("counter", _ => Task.FromResult(Interlocked.Increment(ref counted)));
+        var typedCounter = Agent.Start<object>("typed counter", _ => Task.FromResult(Interlocked.Increment(ref counted)));
+        await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Factory.StartNew(() =>
+        {
+            for (var number = 0; number < 20_000; number++)
+            {
+                stash.Stash(number);
+                typedStash.Stash(number);
+            }
+        }, TaskCreationOptions.LongRunning)));
+        await stash.UnstashAllTo(counter);
+        await typedStash.UnstashAllTo(typedCounter);
+        await Task.WhenAll(counter.Stop().CompletionTask, typedCounter.Stop().CompletionTask).Within();
+        Assert.Equal(80_000, counted);
     }
 
     private sealed class Person(int id, string name) : Entity<int>

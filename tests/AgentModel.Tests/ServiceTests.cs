@@ -60,6 +60,8 @@ public class ServiceTests
         Assert.Equal(7, again.Buffer[0]);
         again.Dispose();
         Assert.Equal(0, (await pool.Rent(2000)).Buffer[0]);
+        var empty = await pool.Rent(0);
+        Assert.Equal((0, 1000), (empty.Count, empty.Buffer.Length));
 
         var oversized = await pool.Rent(3001);
         Assert.Equal(3001, oversized.Buffer.Length);
