@@ -18,12 +18,12 @@ namespace AgentModel
 
         public static Timeout AsInfinite()
         {
-            return new(Cancel: () => {});
+            return new(cancel: () => {});
         }
 
-        Timeout(Action Cancel)
+        Timeout(Action cancel)
         {
-            _cancel =  Cancel;
+            _cancel = cancel;
         }
 
         public bool TryCancel()
@@ -45,7 +45,7 @@ namespace AgentModel
             // The timer is assigned after these closures are built, so a cancel, or a firing of a
             // zero timeout, that runs before the assignment finds it null and disposes nothing.
             var t = new Timeout(() => timer?.Dispose());
-            timer = new Timer(a => Some(Unit.Default)
+            timer = new Timer(state => Some(Unit.Default)
                 .Where(_ => Interlocked.CompareExchange (ref t._isCompleted, 1, 0) == 0)
                 .Tap(_ => timer?.Dispose())
                 .Tap(_ => TryCatch(callback)

@@ -29,7 +29,7 @@ namespace AgentModel.Implementations
         /// Leaving watch mode also forgets an earlier cancel, so new sources start uncancelled
         /// again.
         /// </summary>
-        private void Handle(StopWatchingCommand a)
+        private void Handle(StopWatchingCommand command)
         {
             _isWatching = false;
             _isCanceled = false;
@@ -38,7 +38,7 @@ namespace AgentModel.Implementations
         /// <summary>
         /// Starting a watch resets the flag so only cancels received during the watch count.
         /// </summary>
-        private void Handle(StartWatchingCommand a)
+        private void Handle(StartWatchingCommand command)
         {
             _isWatching = true;
             _isCanceled = false;
@@ -55,15 +55,15 @@ namespace AgentModel.Implementations
         public Task StartWatching() => Self.Send(StartWatchingCommand.Instance);
         public Task StopWatching() => Self.Send(StopWatchingCommand.Instance);
 
-        private void Handle(DisposeCommand c)
+        private void Handle(DisposeCommand command)
         {
             // Disposal is also queued as a message, so a source can still be canceled by a
             // CancelCommand ordered before its DisposeCommand.
-            _cancellationCollection.Remove(c.TokenSource);
-            c.TokenSource.Dispose();
+            _cancellationCollection.Remove(command.TokenSource);
+            command.TokenSource.Dispose();
         }
 
-        private DisposableCancellation Handle(CreateCancellationSourceCommand a)
+        private DisposableCancellation Handle(CreateCancellationSourceCommand command)
         {
             var cancellation = new CancellationTokenSource();
             // While watching after a cancel, every newly created source is canceled at once.
@@ -78,13 +78,13 @@ namespace AgentModel.Implementations
         /// Cancels every live source whether or not watching is on; watching only decides if later
         /// sources are born canceled.
         /// </summary>
-        private void Handle(CancelCommand a)
+        private void Handle(CancelCommand command)
         {
             if(_isWatching)
                 _isCanceled = true;
-            foreach(var c in _cancellationCollection)
+            foreach(var source in _cancellationCollection)
             {
-                c.Cancel();
+                source.Cancel();
             }
         }
 

@@ -30,27 +30,27 @@ namespace AgentModel.Implementations
             RegisterHandler<RemoveEventStream>(Handle);
         }
 
-        private void Handle(RemoveEventStream c) => _streams.Remove(c.StreamName);
+        private void Handle(RemoveEventStream command) => _streams.Remove(command.StreamName);
 
-        private IEnumerable<object> Handle(GetAllSnapshots arg) => _streams.Values
+        private IEnumerable<object> Handle(GetAllSnapshots command) => _streams.Values
             .SelectMany(item => item.Items)
             .OfType<SnapshotWrapper>()
             .Select(item => item.Snapshot)
             .ToArray();
 
-        private void Handle(CreateEventStream c)
+        private void Handle(CreateEventStream command)
         {
             // The capacity is not passed here, so the list starts with the default size.
-            var stream = new EventStream(c.StreamName);
+            var stream = new EventStream(command.StreamName);
             // Dictionary.Add throws when a stream of that name already exists, so each name can be
             // created only once until removed.
-            _streams.Add(c.StreamName, stream);
+            _streams.Add(command.StreamName, stream);
         }
 
-        private object Handle(GetLatestSnapshot c)
+        private object Handle(GetLatestSnapshot command)
         {
             // An unknown stream yields null rather than an error, while appending to one throws.
-            if (_streams.TryGetValue(c.StreamName, out var stream) == false)
+            if (_streams.TryGetValue(command.StreamName, out var stream) == false)
             {
                 return null;
             }
@@ -58,11 +58,11 @@ namespace AgentModel.Implementations
             return stream.Items.OfType<SnapshotWrapper>().LastOrDefault()?.Snapshot;
         }
 
-        private void Handle(AppendSnapshotToStream c)
+        private void Handle(AppendSnapshotToStream command)
         {
-            if (_streams.TryGetValue(c.StreamName, out var stream) == false)
+            if (_streams.TryGetValue(command.StreamName, out var stream) == false)
             {
-                throw new EventStreamNotCreatedException(c.StreamName);
+                throw new EventStreamNotCreatedException(command.StreamName);
             }
 
             // A non-positive capacity means unlimited; otherwise the oldest snapshot is dropped
@@ -72,7 +72,7 @@ namespace AgentModel.Implementations
                 stream.Items.RemoveAt(0);
             }
 
-            stream.Items.Add(new SnapshotWrapper(c.Snapshot));
+            stream.Items.Add(new SnapshotWrapper(command.Snapshot));
         }
 
         private sealed class EventStream

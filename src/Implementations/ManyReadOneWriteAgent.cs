@@ -94,17 +94,17 @@ namespace AgentModel.Implementations
             switch (index)
             {
                 case 0 when arg.IsCompleted == false:
-                    await OnNonReadingCompleted();
+                    await HandleWrite();
                     break;
                 case 1 when arg.IsCompleted == false:
-                    await OnReadingCompleted();
+                    await HandleRead();
                     break;
                 default:{
                     switch(_state.Operation)
                     {                    
                         case Operation.Idle:                                               
                             throw new NotSupportedException();
-                        // отправлено более одного чтения, завершилось одно
+                        // More than one read was sent and one of them has finished.
                         case Operation.SendRead when _state.ReadingCount > 1:
                             _state = State.SendRead(_state.Index, _state.ReadingCount - 1);
                             break;
@@ -132,7 +132,7 @@ namespace AgentModel.Implementations
                 }
             }
 
-            async Task OnReadingCompleted()
+            async Task HandleRead()
             {
                 switch (_state.Operation)
                 {
@@ -165,7 +165,7 @@ namespace AgentModel.Implementations
                 }
             }
 
-            async Task OnNonReadingCompleted()
+            async Task HandleWrite()
             {
                 switch(_state.Operation)
                 {

@@ -76,8 +76,8 @@ internal class ParallelMessageDispatcherByType : IParallelMessageDispatcherByTyp
                    : _aggregator.Send(new MessageWithCompletion(new CompletionHeader(),
                                                                 message,
                                                                 action!,
-                                                                _sequentials.TryGetValue(handleType!, out var sq)
-                                                                    ? sq
+                                                                _sequentials.TryGetValue(handleType!, out var isSequentially)
+                                                                    ? isSequentially
                                                                     : throw new InvalidOperationException()));
     }
 
