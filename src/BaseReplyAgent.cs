@@ -34,15 +34,11 @@ public abstract class BaseReplyAgent : IReplyAgent
         _registrator.RegisterUnhandledMessageHandler(UnhandledMessage);
     }
 
-    /// <summary>
-    /// The casts pick the IAgent members, since IReplyAgent may also declare members with the same
-    /// names.
-    /// </summary>
-    public string Name => ((IAgent)Self).Name;
+    public string Name => Self.Name;
 
-    public Task Send(object message) => ((IAgent)Self).Send(message);
+    public Task Send(object message) => Self.Send(message);
 
-    public virtual StopWaiting Stop() => ((IAgent)Self).Stop();
+    public virtual StopWaiting Stop() => Self.Stop();
 
     public Task<TResult> Ask<TResult>(object message) => Self.Ask<TResult>(message);
 

@@ -33,11 +33,11 @@ public abstract class BaseReplyAgent<TMessage> : IReplyAgent<TMessage>
         _registrator.RegisterUnhandledMessageHandler(UnhandledMessage);
     }
 
-    public string Name => ((IAgent<TMessage>)Self).Name;
+    public string Name => Self.Name;
 
-    public Task Send(TMessage message) => ((IAgent<TMessage>)Self).Send(message);
+    public Task Send(TMessage message) => Self.Send(message);
 
-    public StopWaiting Stop() => ((IAgent<TMessage>)Self).Stop();
+    public StopWaiting Stop() => Self.Stop();
 
     public Task<TResult> Ask<TResult>(TMessage message) => Self.Ask<TResult>(message);
 

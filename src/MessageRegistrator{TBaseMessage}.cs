@@ -35,7 +35,7 @@ public sealed class MessageRegistrator<TBaseMessage>(string ownerAgentName)
     /// <param name="handle">Message handler</param>
     /// <typeparam name="TMessage">The type of message to handle</typeparam>
     public void RegisterHandler<TMessage>(Func<TMessage, Task> handle) where TMessage : TBaseMessage =>
-        _handlers.Add((typeof(TMessage), o => handle((TMessage)(object)o)));
+        _handlers.Add((typeof(TMessage), o => handle((TMessage)o)));
 
     /// <summary>
     /// Register a synchronous message handler for the specified <see cref="TMessage"/> type. Some agents are just
@@ -50,7 +50,7 @@ public sealed class MessageRegistrator<TBaseMessage>(string ownerAgentName)
             // handlers fail in the same way.
             try
             {
-                handle((TMessage)(object)o);
+                handle((TMessage)o);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

@@ -31,9 +31,8 @@ public sealed class MessageStash
     {
         // Swapping in an empty list takes every message stashed so far and leaves the stash empty
         // for the next round.
-        var temp = Interlocked.Exchange(ref _messages, FList.Empty).Reverse();
         // Each message goes through Send, so a stopped agent makes the returned task fail.
-        return temp.ForEach(agent.Send);
+        return Interlocked.Exchange(ref _messages, FList.Empty).Reverse().ForEach(agent.Send);
     }
 }
 
@@ -60,7 +59,6 @@ public sealed class MessageStash<TMessage>
     public Task UnstashAllTo(IAgent<TMessage> agent)
     {
         // The list is reversed so the first message stashed is the first one resent.
-        var temp = Interlocked.Exchange(ref _messages, FList.Empty).Reverse();
-        return temp.ForEach(agent.Send);
+        return Interlocked.Exchange(ref _messages, FList.Empty).Reverse().ForEach(agent.Send);
     }
 }

@@ -49,7 +49,7 @@ namespace AgentModel
                 .Where(_ => Interlocked.CompareExchange (ref t._isCompleted, 1, 0) == 0)
                 .Tap(_ => timer?.Dispose())
                 .Tap(_ => TryCatch(callback)
-                         .MatchError(errorHandler.Send)), null, timeout, -1);
+                         .MatchError(errorHandler.Send)), null, timeout, System.Threading.Timeout.Infinite);
             return t;
         }
     }

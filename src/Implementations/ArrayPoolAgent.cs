@@ -31,7 +31,7 @@ namespace AgentModel.Implementations
             // With maxArrayLength 3000 and an initial length of 1024 this creates keys 1024, 2048
             // and 3072, so every pooled request maps to an existing key.
             _buffers = Enumerable.Range(1, (int)Math.Ceiling((double)maxArrayLength / _initialBufferLength))
-               .ToImmutableSortedDictionary(key => _initialBufferLength * key,_ => (Channel<T[]>) Channel.CreateBounded<T[]>(maxQueueCapacity));
+               .ToImmutableSortedDictionary(key => _initialBufferLength * key,_ => Channel.CreateBounded<T[]>(maxQueueCapacity));
 
             if (logAgent is not null) 
                 _syncLogAgent = Agent.StartSync<LogMessage>(Agent.NameFromType(this), m => _logAgent.Send(m));
@@ -93,8 +93,7 @@ namespace AgentModel.Implementations
             foreach (var channel in _buffers.Values)            
                 channel.Writer.TryComplete();
 
-            var task = _syncLogAgent?.Stop().CompletionTask;
-            return new StopWaiting(task ?? Task.CompletedTask);
+            return new StopWaiting(_syncLogAgent?.Stop().CompletionTask ?? Task.CompletedTask);
         }
     }
 

@@ -74,7 +74,6 @@ public class MessageSuquenceAggregator : IAgent
             // is kept.
             IEnumerable<TMessage> aggregatedMessages = messages.All(item => item.Header.MessageNumber is not null)
                                                            ? messages.OrderBy(item => item.Header.MessageNumber)
-                                                                     .Cast<TMessage>()
                                                            : messages;
 
             await handleAggregationResult(aggregatedMessages);
